@@ -1,0 +1,7 @@
+internal class DisplayTextProvider
+{
+    public string GetLabel()
+    {
+        return "";
+    }
+}

@@ -1,0 +1,70 @@
+using Oblatix.ManicTime.Server.Users.LicenseReaders;
+using Oblatix.ManicTime.Shared.Server.Logging;
+using Oblatix.ManicTime.Shared.Server.Users;
+using Oblatix.ManicTime.Shared.Server.Users.UserDatabases;
+using Oblatix.ManicTime.Shared.Users;
+using PlatformAbstractions.Logging;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Threading;
+using Oblatix.ManicTime.Shared.Profiling;
+
+namespace Oblatix.ManicTime.Server.Users
+{
+	public partial class UserService : IUserService
+	{
+		public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
+		{
+			using (Profiler.Task("UserService.GetOrCreateUsersAsync", null))
+			{
+				var result = new List<ServerUser>();
+				foreach (var user in userSources)
+				{
+					var task = GetOrCreateUserAsync(user, cancellationToken).ConfigureAwait(false);
+					var r = await task;
+					result.Add(r.ServerUser);
+				}
+				return result.ToArray();
+			}
+		}
+
+		public async Task<bool> HasAvailableSeatsAsync(CancellationToken cancellationToken)
+		{
+			var license = _licenseReader.GetLicense();
+			var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
+			var userCount = users.Length;
+			return userCount < (license?.Value.UserCount ?? 1);
+		}
+
+		public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
+		{
+			using (Profiler.Task("UserService.LockUserAsync", null))
+			{
+				var u = (ManicTimeUser)user;
+				if (string.IsNullOrEmpty(u.LockSecret))
+					throw new System.ArgumentException("LockUser arguments are missing.");
+
+				var task = _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(u.UserType, u.UserKey), cancellationToken).ConfigureAwait(false);
+				var users = await task;
+				var serverUser = users.SingleOrDefault();
+				if (serverUser == null)
+					return null;
+				return await _userDatabase.SaveAsync(serverUser.Lock(TripleDesCipher.Encrypt(u.LockSecret)), cancellationToken).ConfigureAwait(false);
+			}
+		}
+
+		public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+		{
+			using (Profiler.Task("UserService.RemoveAllDeletedUserReferences", null))
+			{
+				var all = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, cancellationToken).ConfigureAwait(false);
+				var deletedUsers = all.Where(a => a.Deleted);
+				foreach (var deletedUser in deletedUsers)
+				{
+					await RemoveAllUserReferencesAsync(deletedUser, cancellationToken).ConfigureAwait(false);
+				}
+			}
+		}
+	}
+}
