@@ -25,6 +25,50 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Server.Shell
 {
+	public static class Program
+	{
+		public static int Main(string[] args)
+		{
+			CipherSettingsLoader.ApplyKey();
+			CipherSettingsLoader.ApplyIv();
+
+			var configuration = new ConfigurationBuilder()
+				.SetBasePath(Path.GetDirectoryName(MainAssembly.Current.Location)!)
+				.AddJsonFile("appsettings.json", optional: true)
+				.AddCommandLine(args)
+				.Build();
+			var appSettings = new GlobalAppSettings(configuration);
+			var fileLoggerWriter = new FileLoggerWriter(appSettings.GetSnapshot().LogsDir());
+			ApplicationLog.Writer = fileLoggerWriter;
+			ConsoleWriter.Output = new JsonSerializedConsoleWriterOutput();
+			var startTime = DateTime.UtcNow;
+			var webHostController = new WebHostController(appSettings, fileLoggerWriter, () => DateTime.UtcNow - startTime);
+
+			if (OperatingSystem.IsWindows() && !Environment.UserInteractive)
+			{
+				ServiceBase.Run(new WebHostService(webHostController));
+				return 0;
+			}
+
+			using var stopRequested = new ManualResetEventSlim();
+			void OnSignal(PosixSignalContext context)
+			{
+				context.Cancel = true;
+				stopRequested.Set();
+			}
+			using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnSignal);
+			using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnSignal);
+
+			var url = webHostController.Initialize<Startup>(new ServerStartupArguments(args), [], start: true);
+			Console.WriteLine("Listening on: " + url);
+			stopRequested.Wait();
+
+			webHostController.Stop("Stop signal received");
+			webHostController.Shutdown();
+			return 0;
+		}
+	}
+
 	public class WebHostController
 	{
 		private readonly GlobalAppSettings _appSettings;
@@ -123,6 +167,7 @@ namespace Server.Shell
 
 				_serviceProvider = AutofacConfiguratorFactory.Create(_appSettings, startupArguments).Configure();
 
+				_startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
 				_webHost = _serviceProvider.GetRequiredService<IWebHost>();
 				_webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
 
@@ -173,7 +218,7 @@ namespace Server.Shell
 			{
 				try
 				{
-					_webHostController.Start(_cancellationTokenSource.Token);
+					_webHostController.Initialize<Startup>(new ServerStartupArguments(args), [], true);
 				}
 				catch (Exception ex)
 				{

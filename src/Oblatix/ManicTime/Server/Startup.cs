@@ -1,0 +1,36 @@
+using System.Reflection;
+using Autofac;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Oblatix.ManicTime.Server;
+
+/// <summary>
+/// The HTTP pipeline: MVC controllers of this assembly and the additional ones.
+/// </summary>
+public class Startup
+{
+    private readonly IContainer _container;
+    private readonly Assembly[] _additionalControllerAssemblies;
+
+    public Startup(IContainer container, Assembly[] additionalControllerAssemblies)
+    {
+        _container = container;
+        _additionalControllerAssemblies = additionalControllerAssemblies;
+    }
+
+    public void ConfigureServices(IServiceCollection services)
+    {
+        var mvc = services.AddControllers().AddNewtonsoftJson();
+        foreach (var assembly in _additionalControllerAssemblies)
+        {
+            mvc.AddApplicationPart(assembly);
+        }
+    }
+
+    public void Configure(IApplicationBuilder app)
+    {
+        app.UseRouting();
+        app.UseEndpoints(endpoints => endpoints.MapControllers());
+    }
+}

@@ -1,0 +1,8 @@
+using System.Reflection;
+
+namespace Oblatix.ManicTime.Shared;
+
+public static class MainAssembly
+{
+    public static Assembly Current { get; } = typeof(MainAssembly).Assembly;
+}
