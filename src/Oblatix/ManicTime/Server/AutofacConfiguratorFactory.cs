@@ -1,7 +1,10 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using Microsoft.ApplicationInsights.AspNetCore.Extensions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
@@ -34,6 +37,17 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
                 logging.AddProvider(ApplicationLog.Writer);
             }
         });
+        // Options, not an instance: the web host's own IOptions<> registration overrides the container's.
+        services.AddOptions<AppInsightsSamplingSettings>().Configure<IGlobalAppSettingsSnapshot>((options, settings) =>
+        {
+            var bound = settings.Get<AppInsightsSamplingSettings>("appInsights.sampling") ?? new();
+            (options.Percentage, options.ExcludedTypes, options.ExcludedCategories, options.ExcludedMinSeverityLevel) =
+                (bound.Percentage, bound.ExcludedTypes, bound.ExcludedCategories, bound.ExcludedMinSeverityLevel);
+        });
+        // The sampling chain of ConfigureAppInsights takes the place of the default adaptive sampling, which
+        // would otherwise mark every item as sampled before it.
+        services.AddOptions<ApplicationInsightsServiceOptions>().Configure<IOptions<AppInsightsSamplingSettings>>((options, sampling) =>
+            options.EnableAdaptiveSampling = sampling.Value.Percentage is not (>= 0 and <= 100));
         builder.Populate(services);
 
         builder.RegisterInstance(appSettings);

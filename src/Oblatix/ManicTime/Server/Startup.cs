@@ -2,6 +2,7 @@ using System.Reflection;
 using Autofac;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Server.AppInsights;
 
 namespace Oblatix.ManicTime.Server;
 
@@ -21,6 +22,7 @@ public class Startup
 
     public void ConfigureServices(IServiceCollection services)
     {
+        services.AddApplicationInsightsTelemetry();
         var mvc = services.AddControllers().AddNewtonsoftJson();
         foreach (var assembly in _additionalControllerAssemblies)
         {
@@ -30,6 +32,7 @@ public class Startup
 
     public void Configure(IApplicationBuilder app)
     {
+        app.ConfigureAppInsights();
         app.UseRouting();
         app.UseEndpoints(endpoints => endpoints.MapControllers());
     }

@@ -1,5 +1,4 @@
 using System.Linq;
-using Oblatix.ManicTime.Shared.Helpers;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
