@@ -1,0 +1,23 @@
+using System.Text.Json;
+
+namespace Oblatix.ManicTime.Shared.Ui;
+
+/// <summary>
+/// JSON options of UI requests and their responses: camelCase property names.
+/// </summary>
+public static class UiRequestJsonOptions
+{
+    public static readonly JsonSerializerOptions Default = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        WriteIndented = true,
+    };
+
+    /// <summary>
+    /// As <see cref="Default"/>, on one line (for NDJSON streams).
+    /// </summary>
+    public static readonly JsonSerializerOptions DefaultNotIndented = new(Default)
+    {
+        WriteIndented = false,
+    };
+}
