@@ -28,17 +28,17 @@ internal class HashedWebCatApiKeyProvider : IWebCatApiKeyProvider
     public async Task<string> GetApiKeyAsync()
     {
         var license = _licenseLoader.GetLicense();
-        if (license == null || license.Value.HasError)
+        if (license == null || license.Value.IsActive)
         {
             return null;
         }
 
         // A default key type takes the date-stamp path instead of hashing the license key.
-        if (license.Key.Type == default)
+        if (license.Key.Format == default)
         {
             return await _documentVersionStamp.GetStampAsync();
         }
 
-        return Convert.ToBase64String(_hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(license.Key.LicenseKey)));
+        return Convert.ToBase64String(_hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(license.Key.Signature)));
     }
 }

@@ -20,7 +20,7 @@ static partial class HexDecoder
 
         var bytes = new byte[str.Length];
 
-        for (int i = 0; i < bytes.Length; i += 2)
+        for (int i = 0; i < bytes.Length; i++)
             bytes[i] = GetCharValue(str[i]);
 
         return bytes;

@@ -17,6 +17,11 @@ internal class LicenseInfo2 : System.ComponentModel.License
     public int Quantity { get; }
 
     /// <summary>
+    /// The data the key carries: product code, expiry days and seats.
+    /// </summary>
+    public string EncodedData { get; init; } = "";
+
+    /// <summary>
     /// Holds no resources, so there is nothing to release.
     /// </summary>
     public override void Dispose() { }

@@ -22,7 +22,7 @@ internal class LicenseLoader(GlobalAppSettings globalAppSettings, ILicenseStatus
             return LicenseInfo.Default;
         }
 
-        LicenseData? licenseData = licenseFactory.CreateFromSignedLicense(licenseKey.Payload, licenseKey.Signature);
+        LicenseData? licenseData = licenseFactory.GetLicenseStatus(licenseKey.Payload, licenseKey.Signature);
         // A signed key that the provider rejects also counts as no license.
         if (licenseData == null)
             return null;

@@ -32,7 +32,7 @@ internal class LicenseSyncService
     {
         if (request.Format == LicenseKeyFormat.Signed)
         {
-            LicenseData? license = licenseStatusProvider.ValidateLicense(request.Payload, request.Signature);
+            LicenseData? license = licenseStatusProvider.GetLicenseStatus(request.Payload, request.Signature);
             if (license == null)
             {
                 throw new InvalidOperationException("");

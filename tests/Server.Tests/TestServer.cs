@@ -18,6 +18,7 @@ public sealed class TestServer : IDisposable
         CipherSettingsLoader.ApplyKey();
         CipherSettingsLoader.ApplyIv();
         DataDir = Path.Combine(Path.GetTempPath(), "server-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(DataDir);
         StorageConfigurationStartupService.DefaultProviderName = "SQLite";
         AppSettings = CreateSettings(DataDir, settings);
         ApplicationLog.Writer ??= new FileLoggerWriter(Path.Combine(Path.GetTempPath(), "server-tests"));

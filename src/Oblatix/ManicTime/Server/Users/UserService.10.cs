@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Users.EmailNotifications;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.Configuration;

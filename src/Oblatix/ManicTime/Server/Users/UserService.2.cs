@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Reactive.Subjects;
+using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -14,41 +15,6 @@ public partial class UserService : IUserService
         return new ManicTimeUser(username, displayName, password, token, cookieSecret, lockSecret, passwordResetSecret);
     }
 
-    public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    { 
-        return await srv.ForgetPasswordAsync(manicTimeUser, cancellationToken);
-    }
-    
-    public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        return await srv.ResetPasswordAsync(manicTimeUser, cancellationToken);
-    }
-    
-    public async Task<ServerUser> ResetPasswordHardAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        return await srv.ResetPasswordHardAsync(manicTimeUser, cancellationToken);
-    }
-
-    public async Task<ServerUser> DeactivateAsync(ServerUser serverUser, CancellationToken cancellationToken)
-    {
-        return await srv.DeactivateAsync(serverUser, cancellationToken);
-    }
-    
-    public async Task ChangeUserEmailAsync(int userId, string? email, CancellationToken cancellationToken)
-    {
-        await srv.UpdateEmailByUserId(userId, email, cancellationToken);
-    }
-    
-    public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
-    {
-        await srv.RemoveAllExpiredPasswordResetsAsync(cancellationToken);
-    }
-    
-    public async Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken)
-    {
-        await srv.SetMailErrorAsync(userId, mailError, cancellationToken);
-    }
-    
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
     {
@@ -56,7 +22,7 @@ public partial class UserService : IUserService
         // callers continue with the stored user details.
         try
         {
-            logger.LogDebug("UpdateUserDetailsFromActiveDirectoryAsync started for user {Username}", user.Username);
+            _logger.LogDebug("UpdateUserDetailsFromActiveDirectoryAsync started for user {Username}", user.Username);
             // Binds to the domain of the current machine or process account; both the context and
             // the principal are disposed when the method returns.
             using var pc = new PrincipalContext(ContextType.Domain);
@@ -94,14 +60,14 @@ public partial class UserService : IUserService
 
                 // Saves only when a directory entry was found, so a user missing from the
                 // directory keeps the stored details unchanged.
-                await dbContext.ServerUsers.SaveAsync(user, user.UserId, cancellationToken);
+                await _userDatabase.SaveAsync(user, cancellationToken);
             }
 
-            logger.LogDebug("UpdateUserDetailsFromActiveDirectoryAsync completed for user {Username}", user.Username);
+            _logger.LogDebug("UpdateUserDetailsFromActiveDirectoryAsync completed for user {Username}", user.Username);
         }
         catch (Exception e)
         {
-            logger.LogWarning(e, "Active direcoty user data update error for user {Username}.", user.Username);
+            _logger.LogWarning(e, "Active direcoty user data update error for user {Username}.", user.Username);
         }
     }
     
@@ -121,7 +87,7 @@ public partial class UserService : IUserService
     /// </summary>
     public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
     {
-        return await srv.IsUserCountBelowLicenseLimitAsync(cancellationToken);
+        return await HasAvailableSeatsAsync(cancellationToken);
     }
     
     /// <summary>
@@ -130,21 +96,16 @@ public partial class UserService : IUserService
     /// </summary>
     public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(IEnumerable<ServerUser> users, int currentUserId, CancellationToken cancellationToken = default)
     {
-        return await srv.GetAllowedOperationsAsync(users, currentUserId, cancellationToken);
+        return await GetUsersAllowedOperations(users, currentUserId, cancellationToken);
     }
 
     public async Task<bool> CheckAllowedOperationsAsync(ServerUser user, int currentUserId, ServerUserOperation serverUserOperation, CancellationToken cancellationToken = default)
     {
-        return await srv.CheckAllowedOperationsAsync(user, currentUserId, serverUserOperation, cancellationToken);
+        return await HasPermissionAsync(serverUserOperation, currentUserId, user, cancellationToken);
     }
 
     private async Task DeleteCustomWorkTimeSettingsAsync(int userId, CancellationToken cancellationToken)
     {
-        await srv.DeleteCustomWorkTimeSettingsAsync(userId, cancellationToken);
-    }
-
-    private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
-    {
-        await srv.DeleteUserTimelinesAsync(userId, cancellationToken);
+        await CleanWorkTimeAsync(userId, cancellationToken);
     }
 }

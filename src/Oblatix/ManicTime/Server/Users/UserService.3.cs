@@ -6,18 +6,12 @@ using Autofac.Util;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Resources;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.UserContext;
-using Oblatix.ManicTime.Server.Users.Invitation;
-using Oblatix.ManicTime.Server.Users.Invitation.Types;
-using Oblatix.ManicTime.Server.Users.Login;
-using Oblatix.ManicTime.Server.Users.WindowsUsers;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Users.MemberOf;
 using Microsoft.Extensions.Logging;
 
 namespace Oblatix.ManicTime.Server.Users;
@@ -88,7 +82,7 @@ public partial class UserService : IUserService
 		switch (user.UserType)
 		{
 			case "ManicTime":
-				user = user.Update(email, user.Name, email, null);
+				user = user.Update(email, user.DisplayName, email, null);
 				break;
 			case "Windows":
 				user = user.Update(user.Username, user.DisplayName, user.UserKey, email);

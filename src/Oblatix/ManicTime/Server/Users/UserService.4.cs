@@ -28,7 +28,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             user = await this._userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
 
-            await this.RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+            await this.RemoveAllUserReferences(user, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.CommonLogic.Configuration;
-using Oblatix.ManicTime.Server.ServerModel;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
@@ -74,7 +72,7 @@ public partial class UserService : IUserService
 			// triggers a save.
 			if (user.Username != (userSource.Username ?? ""))
 			{
-				user = await _userDatabase.SaveAsync(user.Update(userSource.Username ?? "", user.Name, user.UserKey, null), cancellationToken).ConfigureAwait(false);
+				user = await _userDatabase.SaveAsync(user.Update(userSource.Username ?? "", user.DisplayName, user.UserKey, null), cancellationToken).ConfigureAwait(false);
 			}
 			return new GetOrCreateUserResult(user, true);
 		}

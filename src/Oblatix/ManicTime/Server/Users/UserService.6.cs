@@ -1,9 +1,4 @@
-using Oblatix.ManicTime.Server.Users.LicenseReaders;
-using Oblatix.ManicTime.Shared.Server.Logging;
-using Oblatix.ManicTime.Shared.Server.Users;
-using Oblatix.ManicTime.Shared.Server.Users.UserDatabases;
 using Oblatix.ManicTime.Shared.Users;
-using PlatformAbstractions.Logging;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -34,7 +29,7 @@ namespace Oblatix.ManicTime.Server.Users
 			var license = _licenseReader.GetLicense();
 			var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
 			var userCount = users.Length;
-			return userCount < (license?.Value.UserCount ?? 1);
+			return userCount < (license?.Value.MaxUsers ?? 1);
 		}
 
 		public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
@@ -62,7 +57,7 @@ namespace Oblatix.ManicTime.Server.Users
 				var deletedUsers = all.Where(a => a.Deleted);
 				foreach (var deletedUser in deletedUsers)
 				{
-					await RemoveAllUserReferencesAsync(deletedUser, cancellationToken).ConfigureAwait(false);
+					await RemoveAllUserReferences(deletedUser, cancellationToken).ConfigureAwait(false);
 				}
 			}
 		}

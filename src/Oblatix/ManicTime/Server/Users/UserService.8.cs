@@ -5,24 +5,13 @@ using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.ComponentModel;
-using Oblatix.ManicTime.Shared.DataLicensing;
-using Oblatix.ManicTime.Shared.ExchangeMigration;
-using Oblatix.ManicTime.Shared.Notifications;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
-using Oblatix.ManicTime.Shared.ProductivityModules.CustomLanguage;
-using Oblatix.ManicTime.Shared.Statistics;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Users.Admin;
-using Oblatix.ManicTime.Shared.Users.EmailReport;
-using Oblatix.ManicTime.Shared.Users.Reports;
-using Oblatix.ManicTime.Shared.Utils;
 using Oblatix.ManicTime.Shared.WorkTime;
 using Microsoft.Extensions.Options;
-using ISettingsSecrets = Oblatix.ManicTime.Server.Security.ISettingsSecrets;
 
 namespace Oblatix.ManicTime.Server.Users;
 

@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
@@ -23,7 +22,7 @@ public partial class UserService : IUserService
         {
             var windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows" ? _windowsUserFinder.Find(username) : null;
             var activeUser =
-                windowsUser is not null ? userSet.SingleOrDefault(x => x.WindowsUserId == windowsUser.WindowsUserId) ?? userSet[0] : userSet[0];
+                windowsUser is not null ? userSet.SingleOrDefault(x => x.UserKey == windowsUser.UserKey) ?? userSet[0] : userSet[0];
 
             var index = 0;
             foreach (var user in userSet.Where(x => x.UserKey != activeUser.UserKey))

@@ -8,7 +8,6 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Extensions;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
@@ -20,7 +19,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
-using Oblatix.ManicTime.Shared.Resources;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -106,12 +104,6 @@ namespace Oblatix.ManicTime.Server.Users
             // in its own scope.
             await _userDatabase.DeleteAsync(userId);
             await TimelineRetentionTask.RemoveUser(userId, _userContextScopeFactory, _serverRoleDatabase, _logger, cancellationToken);
-        }
-
-        public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
-        {
-            await _annualLeaveDatabase.RemoveDeletedUserReferences(cancellationToken);
-            await _assignmentUpdaterFactory.RemoveDeletedUserReferences(cancellationToken);
         }
 
         [SupportedOSPlatform("windows")]
@@ -224,170 +216,6 @@ namespace Oblatix.ManicTime.Server.Users
                     await ReplaceUserInEntitiesAsync(first, user, retryPolicy, cancellationToken);
                 }
             }
-        }
-
-        public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-        {
-            // The sources are enumerated once here by Task.WhenAll; each call takes the per-GUID
-            // lock, so sources sharing a GUID resolve to the same user instead of racing.
-            var tasks = userSources.Select(u => GetOrCreateUserAsync(u, cancellationToken));
-            var users = await Task.WhenAll(tasks);
-
-            // Null results are filtered out, but a result carrying a forbidden reason is kept, so
-            // its User value lands in the array as it is; callers get one entry per non-null
-            // result, not per source.
-            return users.Where(u => u != null).Select(u => u.User).ToArray();
-        }
-
-        /// <summary>
-        /// Serializes lookup-then-create per user GUID, so two concurrent first contacts from the
-        /// same user cannot both miss the lookup and create the user twice. Different GUIDs still
-        /// run in parallel.
-        /// </summary>
-        public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-        {
-            return await _getOrCreateUserLock.RunAsync(userSource.UserGuid.ToString(), async () =>
-            {
-                var result = await GetAsync(userSource, cancellationToken);
-                if (result != null)
-                {
-                    return new GetOrCreateUserResult(result);
-                }
-
-                // Auto-creation is gated only after the lookup fails, so existing users still
-                // resolve when the setting is off.
-                if (!_globalAppSettings.EnableUserAutocreationForWindowsUsers)
-                {
-                    return new GetOrCreateUserResult(GetUserForbiddenReason.UserAutocreationDisabled);
-                }
-
-                result = await CreateUserAsync(userSource, cancellationToken);
-                if (result != null)
-                {
-                    return new GetOrCreateUserResult(result);
-                }
-
-                return new GetOrCreateUserResult(GetUserForbiddenReason.Unknown);
-            });
-        }
-
-        public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-        {
-            var user = await _userDatabase.GetFromUserSourceAsync(userSource);
-            return user;
-        }
-
-        public async Task<ServerUser?> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-        {
-            var user = new ServerUser
-            {
-                UserGuid = manicTimeUser.UserGuid,
-                Username = manicTimeUser.Username,
-                Source = UserSourceFactory.Create(manicTimeUser),
-                Email = manicTimeUser.Email,
-                DisplayName = manicTimeUser.DisplayName,
-            };
-            // A null result from the database means nothing was created, so none of the follow-up
-            // steps below run and the caller sees GetUserForbiddenReason.Unknown.
-            var result = await _userDatabase.CreateAsync(user);
-            if (result == null)
-            {
-                return null;
-            }
-
-            // The timeline is named after and owned by the stored row, so it uses result.Id and
-            // result.Username rather than the incoming source values.
-            await _timelineService.CreateAsync(new Timeline
-            {
-                Name = result.Username,
-                OwnerId = result.Id,
-                Color = GetColor(result.Id),
-                Source = TimelineSource.Local,
-            });
-
-            await CreateUserSourcesAsync(result);
-            // Runs after the user sources are written, so the next context lookup for this GUID
-            // reloads the new user instead of a cached miss.
-            _userContextScopeFactory.InvalidateCacheEntry(result.UserGuid);
-
-            await _notificationService.RebuildViewsAsync(_tagCombinationListDatabase);
-
-            // The model log, lifecycle log and license call are started without being awaited;
-            // creation does not wait for them and does not see their failures.
-            _ = ModelLog.AddModifiedUserAsync(
-                _timeProvider, result, ModifierUser.FromCurrentUserDuringSetup(_userContextScopeFactory),
-                null, cancellationToken);
-
-            _ = UserLifeCycleLog.AddUserLog(
-                _timeProvider, new UserLifeCycleLog.CreatedDto(result.UserGuid, result.Username, result.Source),
-                ModifierUser.FromCurrentUserDuringSetup(_userContextScopeFactory),
-                cancellationToken: cancellationToken);
-
-            _ = _licenseReader.KeeperAsync(cancellationToken);
-
-            // Clears leave and assignment references to deleted users, the same two steps as
-            // RemoveAllDeletedUserReferencesAsync.
-            await _annualLeaveDatabase.RemoveDeletedUserReferences(cancellationToken);
-            await _assignmentUpdaterFactory.RemoveDeletedUserReferences(cancellationToken);
-
-            return result;
-        }
-
-        public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-        {
-            // The user is matched in memory against the full list from GetAsync(1), not with a
-            // keyed query.
-            var serverUser = UserFinder.TryFind(await _userDatabase.GetAsync(1).ToArrayAsync(cancellationToken), user);
-            if (serverUser == null)
-            {
-                return null;
-            }
-
-            var locked = await _userDatabase.SetLockedAt(serverUser.Id, null, cancellationToken);
-            // The cached user context is dropped so the new lock state applies on the next request
-            // rather than after the cache expires.
-            _userContextScopeFactory.InvalidateCacheEntry(serverUser.UserGuid);
-
-            _ = UserLifeCycleLog.AddUserLog(
-                _timeProvider, new UserLifeCycleLog.UnlockedDto(serverUser.UserGuid, serverUser.Username, serverUser.Source),
-                ModifierUser.FromCurrentUser(_userContextScopeFactory),
-                cancellationToken: cancellationToken);
-
-            return locked;
-        }
-
-        public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-        {
-            var serverUser = UserFinder.TryFind(await _userDatabase.GetAsync(1).ToArrayAsync(cancellationToken), user);
-            if (serverUser == null)
-            {
-                return null;
-            }
-
-            // Remember-me tokens are blacklisted before the lock time is set, so by the time the
-            // account shows as locked, none of its server-managed tokens still work.
-            await _userDatabase.BlacklistAllServerManagedRememberMeTokens(serverUser.Id, _tokenGenerator, _timeProvider, cancellationToken);
-
-            // The lock time is the UTC now of the injected TimeProvider, so tests can control it.
-            // Unlocking writes null instead.
-            var locked = await _userDatabase.SetLockedAt(serverUser.Id, _timeProvider.GetUtcNow().DateTime, cancellationToken);
-            _userContextScopeFactory.InvalidateCacheEntry(serverUser.UserGuid);
-
-            _ = UserLifeCycleLog.AddUserLog(
-                _timeProvider, new UserLifeCycleLog.LockedDto(serverUser.UserGuid, serverUser.Username, serverUser.Source),
-                ModifierUser.FromCurrentUser(_userContextScopeFactory),
-                cancellationToken: cancellationToken);
-
-            return locked;
-        }
-
-        public async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
-        {
-            var team = await _userDatabase.SetPrimaryTeamAsync(userId, primaryTeamId, cancellationToken);
-            // Views are rebuilt after every team change, including when the primary team is
-            // cleared with null.
-            await _notificationService.RebuildViewsAsync(_tagCombinationListDatabase);
-            return team;
         }
     }
 }

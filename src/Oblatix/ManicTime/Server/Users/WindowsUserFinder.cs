@@ -36,6 +36,25 @@ public class WindowsUserFinder : IWindowsUserFinder
         return FindByIdentityReference(new SecurityIdentifier(securityIdentifier));
     }
 
+    /// <summary>
+    /// Looks each user up by its security identifier, or by its name when it has none.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    public WindowsUserSearchResult FindUsers((string? Sid, string Username)[] users)
+    {
+        var result = new WindowsUserSearchResult();
+        foreach (var (sid, username) in users)
+        {
+            var windowsUser = sid != null ? FindBySecurityId(sid) : Find(username);
+            if (windowsUser != null)
+            {
+                var details = GetUserDetailsAsync(windowsUser.UserKey, CancellationToken.None).GetAwaiter().GetResult();
+                result.Add(sid, username, new WindowsUserSearchDetails(windowsUser.Username, details?.Name ?? windowsUser.Username, details?.Email));
+            }
+        }
+        return result;
+    }
+
     [SupportedOSPlatform("windows")]
     public Task<UserDetails?> GetUserDetailsAsync(string securityIdentifier, CancellationToken cancellationToken)
     {

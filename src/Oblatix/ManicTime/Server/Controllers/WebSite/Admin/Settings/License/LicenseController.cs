@@ -47,7 +47,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
             }
 
             // Trial mode reports only the user count. Name, key and dates stay null.
-            if (licenseInfo.Key.Format == LicenseType.NoLicense)
+            if (licenseInfo.Key.Format == LicenseKeyFormat.LocalTrial)
             {
                 return new LicenseViewModel() { LicenseType = "trial", Quantity = licenseInfo.Value.MaxUsers };
             }
@@ -79,7 +79,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
             {
                 // Name and key are trimmed so pasted whitespace doesn't fail the check. Null
                 // inputs pass through as null.
-                var result = _licenseDataProvider.GetLicenseData(licenseName?.Trim(), licenseKey?.Trim());
+                var result = _licenseDataProvider.GetLicenseStatus(licenseName?.Trim(), licenseKey?.Trim());
                 if (result == null)
                     return LicenseCheckResult.InvalidLicenseKey;
                 if (result.IsActive)
