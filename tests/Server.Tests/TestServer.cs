@@ -5,6 +5,7 @@ using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Server.Shell;
 
 namespace Server.Tests;
 
@@ -58,8 +59,26 @@ public sealed class TestServer : IDisposable
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
+    private WebHostController? _webHostController;
+
+    /// <summary>
+    /// Starts the server on a free port as Program does, and gives its URL.
+    /// </summary>
+    public string StartWebHost()
+    {
+        _webHostController = new WebHostController(AppSettings, ApplicationLog.Writer!, () => TimeSpan.Zero);
+        return _webHostController.Initialize<Startup>(new ServerStartupArguments([]), [], start: true)!;
+    }
+
+    public void StopWebHost()
+    {
+        _webHostController?.Stop("test");
+        _webHostController = null;
+    }
+
     public void Dispose()
     {
+        StopWebHost();
         if (_services != null)
         {
             _services.GetRequiredService<StartupServiceController>().StopAllServicesAsync(TimeSpan.FromSeconds(10), CancellationToken.None).GetAwaiter().GetResult();

@@ -37,6 +37,7 @@ public class GlobalAppSettings
     {
         ContractResolver = new CamelCasePropertyNamesContractResolver(),
         NullValueHandling = NullValueHandling.Ignore,
+        ObjectCreationHandling = ObjectCreationHandling.Replace,
     });
 
     /// <summary>

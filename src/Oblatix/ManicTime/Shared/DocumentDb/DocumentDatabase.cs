@@ -21,6 +21,8 @@ public class DocumentDatabase
     {
         ContractResolver = new CamelCasePropertyNamesContractResolver(),
         NullValueHandling = NullValueHandling.Ignore,
+        // Defaults of a document's properties may be shared instances: never fill them in place.
+        ObjectCreationHandling = ObjectCreationHandling.Replace,
     };
 
     private readonly TimeProvider _timeProvider;

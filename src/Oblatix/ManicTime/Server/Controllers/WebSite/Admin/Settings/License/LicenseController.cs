@@ -1,9 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License.Infralution;
-using Oblatix.ManicTime.Server.Setup;
 using Oblatix.ManicTime.Server.Security;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
