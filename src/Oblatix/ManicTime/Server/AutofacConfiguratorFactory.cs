@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
@@ -117,6 +118,8 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.Register<IWebCatApiKeyProvider>(c => c.Resolve<IGlobalAppSettingsSnapshot>().MultitenancyEnabled()
             ? c.Resolve<CloudWebCatApiKeyProvider>()
             : c.Resolve<HashedWebCatApiKeyProvider>()).SingleInstance();
+
+        builder.RegisterActiveDirectory();
 
         // Sign-in, links and UI requests
         builder.RegisterModule<ManicTimeAuthenticationModule>();

@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Shared.WorkTime;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
@@ -48,5 +49,10 @@ public static class GlobalAppSettingsExtensions
     public static void SetWorkTimeCustomWorkTime(this IGlobalAppSettingsUpdater updater, List<CustomWorkTime> customWorkTimes)
     {
         updater.Set("workTime.customWorkTime", customWorkTimes);
+    }
+
+    public static DeploymentFileDto? GetDeploymentContent(this IGlobalAppSettingsSnapshot settings)
+    {
+        return settings.Get<DeploymentFileDto>("deploymentContent");
     }
 }

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Authorization;
 
-using Oblatix.ManicTime.Shared.Authorization;
 using Oblatix.ManicTime.Shared.Screenshots.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
 
