@@ -155,6 +155,10 @@ public class UsersTests : IDisposable
         Assert.Empty(await _server.Get<NotificationService>().GetAllAsync(_ct));
         Assert.Equal(["long"], _server.AppSettings.GetSnapshot().GetWorkTimeCustomWorkTime().Select(a => a.Name));
         Assert.Null(_server.AppSettings.GetSnapshot(SettingsScopes.User(user.UserId)).Get<string>("theme"));
+
+        await Users.DeleteAsync(other.UserId, _ct);
+        Assert.Empty(await Database.GetAllUsersAsync(_ct));
+        Assert.Empty((await _server.Get<ServerRoleDatabase>().GetAllAsync(_ct)).Single().Users);
     }
 
     [Fact]

@@ -109,9 +109,9 @@ public class GlobalAppSettings
 
     private string GetPath(SettingsScope? scope)
     {
-        var dataDir = _configuration["dataDir"] ?? "Data";
+        // The data folder comes from the base layer alone.
         var fileName = scope == null ? "Global.json" : Path.Combine(scope.Type, scope.Id + ".json");
-        return Path.Combine(Path.GetFullPath(dataDir, AppContext.BaseDirectory), "Settings", fileName);
+        return Path.Combine(new Snapshot(_configuration, []).DataDir(), "Settings", fileName);
     }
 
     private JObject Load(SettingsScope? scope)
