@@ -13,11 +13,6 @@ internal class HashedWebCatApiKeyProvider : IWebCatApiKeyProvider
 {
     private readonly LicenseLoader _licenseLoader;
     private readonly DocumentVersionStamp _documentVersionStamp;
-    /// <summary>
-    /// A HashAlgorithm instance is not safe for concurrent ComputeHash calls, so concurrent callers
-    /// of this provider share it unguarded.
-    /// </summary>
-    private readonly HashAlgorithm _hashAlgorithm = MD5.Create();
 
     public HashedWebCatApiKeyProvider(IServiceProvider serviceProvider)
     {
@@ -39,6 +34,6 @@ internal class HashedWebCatApiKeyProvider : IWebCatApiKeyProvider
             return await _documentVersionStamp.GetStampAsync();
         }
 
-        return Convert.ToBase64String(_hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(license.Key.Signature)));
+        return Convert.ToBase64String(MD5.HashData(Encoding.UTF8.GetBytes(license.Key.Signature)));
     }
 }

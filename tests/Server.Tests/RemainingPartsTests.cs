@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using System.Text.Json;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.ApplicationInsights.Channel;
@@ -8,6 +9,7 @@ using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.ApplicationInsights.WindowsServer.TelemetryChannel;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Formatters;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -20,6 +22,7 @@ using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Shared.P
 using Oblatix.ManicTime.Shared.ProductivityAndCategories;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Time;
+using Oblatix.ManicTime.Shared.Ui;
 
 namespace Server.Tests;
 
@@ -55,20 +58,23 @@ public class RemainingPartsTests
     private static ITelemetry Event(string category) => new EventTelemetry("e") { Properties = { ["CategoryName"] = category } };
 
     [Fact]
-    public void SamplingKeepsTracesAtSeverityAndExcludedCategories()
+    public void SamplingKeepsTracesAtSeverityExcludedCategoriesAndExcludedTypes()
     {
         ITelemetry[] items =
         [
             new TraceTelemetry("info", SeverityLevel.Information), new TraceTelemetry("warning", SeverityLevel.Warning),
             new TraceTelemetry("error", SeverityLevel.Error), new TraceTelemetry("none"),
             Event("oblatix.ManicTime.Api"), Event("Microsoft.AspNetCore"), new EventTelemetry("no category"),
+            new RequestTelemetry(), new ExceptionTelemetry(new InvalidOperationException()),
         ];
         var (sent, chain) = RunChain(items,
             ("appInsights:sampling:percentage", "0"),
+            ("appInsights:sampling:excludedTypes:0", "Request"),
+            ("appInsights:sampling:excludedTypes:1", "Exception"),
             ("appInsights:sampling:excludedCategories:0", "Oblatix"),
             ("appInsights:sampling:excludedMinSeverityLevel", "Warning"));
 
-        Assert.Equal([items[1], items[2], items[4]], sent);
+        Assert.Equal([items[1], items[2], items[4], items[7], items[8]], sent);
         var extended = chain.FindIndex(p => p is ExtendedSamplingTelemetryProcessor);
         Assert.IsType<SamplingTelemetryProcessor>(chain[extended + 1]);
         Assert.DoesNotContain(chain, p => p is AdaptiveSamplingTelemetryProcessor);
@@ -135,26 +141,32 @@ public class RemainingPartsTests
 
     private record Item(string Name, int Count);
 
-    private static async IAsyncEnumerable<Item> Items()
+    private static async IAsyncEnumerable<Item> Items(CancellationTokenSource? cancelWhileProducingSecond = null)
     {
         yield return new Item("a", 1);
         await Task.Yield();
+        cancelWhileProducingSecond?.Cancel();
         yield return new Item("b", 2);
     }
 
     [Fact]
-    public async Task NdJsonWriterWritesOneCamelCaseLinePerItemInOrder()
+    public async Task NdJsonWriterWritesOneCamelCaseLinePerItemInOrderAndFinishesTheLineWhenCancelled()
     {
+        const string Lines = "{\"name\":\"a\",\"count\":1}\n{\"name\":\"b\",\"count\":2}\n";
         using var stream = new MemoryStream();
         await Items().WriteToNdJsonStreamAsync(stream);
+        Assert.Equal(Lines, Encoding.UTF8.GetString(stream.ToArray()));
 
-        Assert.Equal("{\"name\":\"a\",\"count\":1}\n{\"name\":\"b\",\"count\":2}\n", Encoding.UTF8.GetString(stream.ToArray()));
+        using var cancelled = new MemoryStream();
+        using var source = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Items(source).WriteToNdJsonStreamAsync(cancelled, source.Token));
+        Assert.Equal(Lines, Encoding.UTF8.GetString(cancelled.ToArray()));
     }
 
     [Theory]
     [InlineData(null)]
     [InlineData(2)]
-    public void GroupReportModelCarriesGroupAndOptionalProductivityType(int? productivityType)
+    public async Task GroupReportModelCarriesGroupAndOptionalProductivityTypeAndGoesOutWithItsSeconds(int? productivityType)
     {
         var group = new TopGroup((ReportGroupType)3, "key", "Name", "#ff0000", true, TimeSpan.FromMinutes(1.5));
 
@@ -162,5 +174,12 @@ public class RemainingPartsTests
 
         var expected = productivityType == null ? null : new ProductivityTypeModel(productivityType.Value);
         Assert.Equal(new GroupReportModel(3, "key", "Name", "#ff0000", true, expected, 7, 2, new TimeSpanSeconds(90)), model);
+
+        var context = new DefaultHttpContext { Response = { Body = new MemoryStream() } };
+        await UiRequestJsonOutputFormatter.Default.WriteResponseBodyAsync(
+            new OutputFormatterWriteContext(context, (s, e) => new StreamWriter(s, e), typeof(GroupReportModel), model), Encoding.UTF8);
+        var json = Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray());
+        Assert.Contains("\"totalSeconds\": 90\n", json);
+        Assert.Equal(model, JsonSerializer.Deserialize<GroupReportModel>(json, UiRequestJsonOptions.Default));
     }
 }

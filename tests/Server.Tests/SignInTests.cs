@@ -65,11 +65,15 @@ public class SignInTests : IDisposable
         Assert.Equal(HttpStatusCode.NoContent, (await SendAsync(HttpMethod.Get, url + "/ui-api/license", token)).StatusCode);
     }
 
-    [Fact]
-    public async Task RequestWithoutTokenGetsTheLinkToTheTokenEndpoint()
+    [Theory]
+    [InlineData("application/json")]
+    [InlineData("application/json, text/json")]
+    public async Task RequestWithoutTokenGetsTheLinkToTheTokenEndpoint(string accept)
     {
         var url = _server.StartWebHost();
-        var response = await SendAsync(HttpMethod.Get, url + "/ui-api/license", null);
+        using var request = new HttpRequestMessage(HttpMethod.Get, url + "/ui-api/license");
+        request.Headers.TryAddWithoutValidation("Accept", accept);
+        var response = await _client.SendAsync(request);
 
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
         Assert.Equal("Bearer", response.Headers.WwwAuthenticate.Single().Scheme);

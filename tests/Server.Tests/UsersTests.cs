@@ -113,8 +113,9 @@ public class UsersTests : IDisposable
         Assert.Equal("bounced", (await StoredAsync(user.UserId)).MailError);
         await Assert.ThrowsAsync<ArgumentException>(() => Users.SetMailErrorAsync(99, "x", _ct));
 
-        await Users.ChangeUserEmailAsync(user.UserId, "anna@example.com", _ct);
-        Assert.Equal("anna@example.com", (await StoredAsync(user.UserId)).Username);
+        await Users.ChangeUserEmailAsync(user.UserId, "Anna@Example.com", _ct);
+        Assert.Equal("Anna@Example.com", (await StoredAsync(user.UserId)).Username);
+        Assert.Equal(user.UserId, (await Users.GetAsync(Users.CreateUserSource("Anna@Example.com"), _ct))?.UserId);
         await Assert.ThrowsAsync<NotFoundException>(() => Users.ChangeUserEmailAsync(99, "x@example.com", _ct));
 
         Assert.Equal(3, (await Users.SetPrimaryTeamAsync(user.UserId, 3, _ct))!.PrimaryTeamId);

@@ -38,11 +38,11 @@ namespace Oblatix.ManicTime.Server.AppInsights
                     );
                 }
 
-                // UseSampling takes excluded types as one comma-separated string, for example
-                // "Event,Exception".
+                // UseSampling takes excluded types as one semicolon-separated string, for example
+                // "Event;Exception".
                 var excludedTypes = settings.ExcludedTypes == null
                     ? null
-                    : string.Join(",", settings.ExcludedTypes);
+                    : string.Join(";", settings.ExcludedTypes);
 
                 // Percentage.Value is non-null here because the range pattern fails on null.
                 builder.UseSampling(settings.Percentage.Value, excludedTypes);

@@ -5,12 +5,10 @@ namespace Oblatix.ManicTime.Server.Licensing;
 
 public static class LicenseKeyHashGenerator
 {
-    private static readonly HashAlgorithm HashAlgorithm = MD5.Create();
-
     public static string GenerateHash(string licenseKey)
     {
         // An MD5 digest is 16 bytes, so the Base64 result is always 24 characters. A null key
         // throws.
-        return Convert.ToBase64String(HashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(licenseKey)));
+        return Convert.ToBase64String(MD5.HashData(Encoding.UTF8.GetBytes(licenseKey)));
     }
 }

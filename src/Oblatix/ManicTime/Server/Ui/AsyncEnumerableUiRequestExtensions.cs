@@ -17,7 +17,7 @@ public static class AsyncEnumerableUiRequestExtensions
         await foreach(var item in items.WithCancellation(cancellationToken))
         {
             await JsonSerializer.SerializeAsync(stream, item, UiRequestJsonOptions.DefaultNotIndented, CancellationToken.None); // Note that we cannot cancel item completion. If we want to cancel, we need to serialize or parse without streams.
-            await stream.WriteAsync(NewLine, cancellationToken);
+            await stream.WriteAsync(NewLine, CancellationToken.None);
             await stream.FlushAsync(cancellationToken);
         }
     }

@@ -82,7 +82,7 @@ public partial class UserService : IUserService
 		switch (user.UserType)
 		{
 			case "ManicTime":
-				user = user.Update(email, user.DisplayName, email, null);
+				user = user.Update(email, user.DisplayName, email.ToLowerInvariant(), null);
 				break;
 			case "Windows":
 				user = user.Update(user.Username, user.DisplayName, user.UserKey, email);

@@ -171,9 +171,10 @@ namespace Oblatix.ManicTime.Server.Users
                     // Manic Time UI
                     user.DisplayName = details.DisplayName;
                 }
-                // E-mail is overwritten for every user found, local or not, even if the lookup
-                // returns an empty value.
-                user.Email = details.Email;
+                // An empty or missing directory e-mail never overwrites the stored one, local user
+                // or not.
+                if (!string.IsNullOrEmpty(details.Email))
+                    user.Email = details.Email;
                 await _userDatabase.UpdateAsync(user.ToEditableCopy(), retryPolicy, cancellationToken);
             }
         }

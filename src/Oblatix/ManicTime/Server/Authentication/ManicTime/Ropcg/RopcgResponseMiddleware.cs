@@ -58,9 +58,9 @@ public class RopcgResponseMiddleware(RequestDelegate next)
                     ?? "";
 
                 var mediaTypes = acceptValue.Split(',').Select(a => a.Trim());
-                // SingleOrDefault throws if more than one supported media type appears in the
-                // header, for example both "application/json" and "text/json".
-                var mediaType = outputFormatter.SupportedMediaTypes.SingleOrDefault(
+                // The first supported media type that appears in the header is taken, for example
+                // "application/json" when both it and "text/json" are named.
+                var mediaType = outputFormatter.SupportedMediaTypes.FirstOrDefault(
                     a =>
                     {
                         var smt = a;
