@@ -108,5 +108,7 @@ public class AdminSettingsTests : IDisposable
         Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(HttpMethod.Get, "/ui-api/screenshotsSettings")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(HttpMethod.Post, "/ui-api/screenshotsSettings?screenshotsEnabled=true")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(HttpMethod.Get, "/ui-api/setup")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(HttpMethod.Get, "/ui-api/setup/checkUser?clientUsername=bob@example.com")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(HttpMethod.Post, "/ui-api/setup")).StatusCode);
     }
 }

@@ -15,10 +15,12 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Logging;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Administration.Productivity;
 using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Shared.Productivity;
+using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Time;
@@ -181,5 +183,14 @@ public class RemainingPartsTests
         var json = Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray());
         Assert.Contains("\"totalSeconds\": 90\n", json);
         Assert.Equal(model, JsonSerializer.Deserialize<GroupReportModel>(json, UiRequestJsonOptions.Default));
+    }
+
+    [Fact]
+    public void UpdatedActivitiesLinkKeepsTheTimeRangeWithoutATimestamp()
+    {
+        var context = new DefaultHttpContext { Request = { Scheme = "http", Host = new HostString("server") } };
+        var uris = new Uris(new UrlHelper(new HttpContextAccessor { HttpContext = context }));
+        Assert.Equal("http://server/api/timelines/t1/activities?fromTime=2026-01-01T00:00:00&toTime=2026-01-02T00:00:00",
+            uris.TimelineUpdatedActivities("t1", new DateTime(2026, 1, 1), new DateTime(2026, 1, 2), null!));
     }
 }

@@ -189,6 +189,7 @@ public class UsersTests : IDisposable
         var users = await Users.GetOrCreateUsersAsync([renamed], _ct);
         Assert.Equal(created.ServerUser.UserId, users.Single().UserId);
         Assert.Equal(@"DOMAIN\joseph", users.Single().Username);
+        Assert.Equal("", (await Users.GetOrCreateUserAsync(new WindowsUser("S-1-5-21-2", @"DOMAIN\ann"), _ct)).ServerUser.DisplayName);
 
         await Assert.ThrowsAsync<UserNotFoundException>(() => Users.GetOrCreateUserAsync(Users.CreateUserSource("nobody@example.com"), _ct));
     }

@@ -102,10 +102,9 @@ public class Uris : IUris
     public string TimelineUpdatedActivities(string timelineKey, DateTime fromTime, DateTime toTime,
         RandomSequence updatedAfterTimestamp)
     {
-        // Without a timestamp the plain activities URI has no placeholders, so the Replace calls
-        // below leave it unchanged and the time range is dropped.
+        // Without a timestamp the URI carries only the time range.
         string updatedActivityUri = updatedAfterTimestamp == null
-            ? TimelineActivities(timelineKey)
+            ? CreateUri("timelines/" + timelineKey + "/activities", "fromTime", "toTime")
             : CreateUri("timelines/" + timelineKey + "/activities",
                 "fromTime", "toTime", "updatedAfterTimestamp");
         return updatedActivityUri

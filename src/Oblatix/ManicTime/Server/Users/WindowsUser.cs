@@ -10,7 +10,7 @@ namespace Oblatix.ManicTime.Server.Users;
 [SupportedOSPlatform("windows")]
 public class WindowsUser : IUserSource
 {
-    private readonly Func<string, CancellationToken, Task<UserDetails?>> _getUserDetailsBySidAsync;
+    private readonly Func<string, CancellationToken, Task<UserDetails?>>? _getUserDetailsBySidAsync;
 
     public string UserType => "Windows";
     public string UserKey { get; }
@@ -43,12 +43,17 @@ public class WindowsUser : IUserSource
 
     /// <summary>
     /// The lookup gets a token that is cancelled by the caller or once the timeout passes,
-    /// whichever comes first. For example, UserService passes 30 seconds.
+    /// whichever comes first. For example, UserService passes 30 seconds. Without a lookup there
+    /// are no details.
     /// </summary>
     public async Task<UserDetails?> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken)
     {
-        var timeoutCancellationToken = new CancellationTokenSource(timeout).Token;
-        using var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutCancellationToken);
+        if (_getUserDetailsBySidAsync == null)
+        {
+            return null;
+        }
+        using var timeoutCancellationTokenSource = new CancellationTokenSource(timeout);
+        using var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutCancellationTokenSource.Token);
         return await _getUserDetailsBySidAsync(UserKey, cancellationTokenSource.Token);
     }
 }

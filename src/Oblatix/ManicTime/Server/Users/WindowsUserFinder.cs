@@ -95,7 +95,7 @@ public class WindowsUserFinder : IWindowsUserFinder
         try
         {
             using var context = new PrincipalContext(contextType);
-            var user = UserPrincipal.FindByIdentity(context, securityIdentifier);
+            using var user = UserPrincipal.FindByIdentity(context, securityIdentifier);
             if(user != null)
             {
                 // Falls back to the principal name when no display name is set. E-mail may be

@@ -54,6 +54,8 @@ public class SetupController : Controller
         [HttpGet("checkUser")]
         public async Task<object> CheckUser([FromQuery(Name = "clientUsername")] string? clientUsername, [FromQuery(Name = "clientPassword")] string? clientPassword, [FromQuery(Name = "updateClientPassword")] bool updateClientPassword, CancellationToken cancellationToken)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
             try
             {
                 if (string.IsNullOrEmpty(clientUsername))
@@ -106,6 +108,8 @@ public class SetupController : Controller
     [HttpPost("")]
     public object Post(CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         Response.ContentType = MediaTypes.ApplicationJson;
         Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 
