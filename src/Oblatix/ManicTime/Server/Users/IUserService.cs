@@ -8,7 +8,7 @@ public interface IUserService
 
     IUserSource CreateUserSource(string username, string? displayName = null, string? password = null, string? token = null, string? cookieSecret = null, string? lockSecret = null, string? passwordResetSecret = null);
 
-    Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken);
+    Task<ServerUser> CreateUserAsync(IUserSource userSource, CancellationToken cancellationToken);
 
     Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken);
 

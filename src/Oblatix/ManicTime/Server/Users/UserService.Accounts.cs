@@ -18,20 +18,20 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-	public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
+	public async Task<ServerUser> CreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
 	{
 		using var _ = Profiler.Task("UserService.CreateUserAsync");
 
-		var userManicTime = (ManicTimeUser)manicTimeUser;
-		if (string.IsNullOrEmpty(userManicTime.LockSecret) || string.IsNullOrEmpty(userManicTime.Username) ||
-			!userManicTime.ValidateEmail())
+		var manicTimeUser = (ManicTimeUser)userSource;
+		if (string.IsNullOrEmpty(manicTimeUser.LockSecret) || string.IsNullOrEmpty(manicTimeUser.Username) ||
+			!manicTimeUser.ValidateEmail())
 		{
 			throw new ArgumentException("CreateUser arguments are invalid or missing.");
 		}
 
-		string password = TripleDesCipher.Encrypt(userManicTime.LockSecret!);
-		var user = ServerUser.CreateNew("ManicTime", userManicTime.UserKey, userManicTime.Username, userManicTime.DisplayName,
-			null, null, null, null, password, 1, null);
+		string lockSecret = TripleDesCipher.Encrypt(manicTimeUser.LockSecret!);
+		var user = ServerUser.CreateNew("ManicTime", manicTimeUser.UserKey, manicTimeUser.Username, manicTimeUser.DisplayName,
+			null, null, null, null, lockSecret, 1, null);
 
 		bool isUserCountLimitNotReached = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
 		if (!isUserCountLimitNotReached)

@@ -57,7 +57,7 @@ namespace Oblatix.ManicTime.Server.Users
             var settings = this._globalAppSettings.GetSnapshot();
 
             IGlobalAppSettingsUpdater updater;
-            if (GlobalAppSettingsExtensions.AuthenticationType(settings) == "OpenIdConnect" && settings.MultitenancyEnabled())
+            if (settings.AuthenticationType() == "OpenIdConnect" && settings.MultitenancyEnabled())
             {
                 updater = await this._globalAppSettings.GetUpdaterAsync(CancellationToken.None);
             }
@@ -70,7 +70,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             using (updater)
             {
-                var customWorkTimes = GlobalAppSettingsExtensions.GetWorkTimeCustomWorkTime(updater);
+                var customWorkTimes = updater.GetWorkTimeCustomWorkTime();
 
                 var userCustomWorkTimes = customWorkTimes.Where(x => x.ManicTimeUsers.ExceptNull().Contains(userId)).ToArray();
                 if (!userCustomWorkTimes.Any())
@@ -79,7 +79,7 @@ namespace Oblatix.ManicTime.Server.Users
                 }
 
                 customWorkTimes.RemoveRange(userCustomWorkTimes);
-                GlobalAppSettingsExtensions.SetWorkTimeCustomWorkTime(updater, customWorkTimes);
+                updater.SetWorkTimeCustomWorkTime(customWorkTimes);
 
                 await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
             }

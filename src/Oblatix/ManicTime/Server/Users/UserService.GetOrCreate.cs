@@ -23,7 +23,7 @@ public partial class UserService : IUserService
 
 	public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
 	{
-		using (Profiler.Task("UserService.GetAsync", null))
+		using (Profiler.Task("UserService.GetAsync"))
 		{
 			UserDatabaseQuery query = UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey);
 			ServerUser[] users = await _userDatabase.GetAsync(query, cancellationToken).ConfigureAwait(false);
@@ -38,7 +38,7 @@ public partial class UserService : IUserService
 	/// </summary>
 	public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
 	{
-		using (Profiler.Task("UserService.GetOrCreateUserAsync", null))
+		using (Profiler.Task("UserService.GetOrCreateUserAsync"))
 		using (await _getOrCreateUserLock.LockAsync(UserTypeAndKey.Format(userSource.UserType, userSource.UserKey), cancellationToken).ConfigureAwait(false))
 		{
 			UserDatabaseQuery query = UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey);
@@ -52,7 +52,7 @@ public partial class UserService : IUserService
 				{
 					throw new UserNotFoundException();
 				}
-				using (Profiler.Task("CreateUser", null))
+				using (Profiler.Task("CreateUser"))
 				{
 					UserDetails details = await userSource.GetUserDetailsAsync(TimeSpan.FromSeconds(10), cancellationToken);
 					user = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username ?? "", details?.Name ?? "", details?.Email, null, null, null, null, 0, null);

@@ -9,7 +9,7 @@ public partial class UserService : IUserService
 {
     public async Task RenameDuplicateUsernames(CancellationToken cancellationToken)
     {
-        using var profilerScope = Profiler.Task("UserService.RenameDuplicateUsernames", null);
+        using var profilerScope = Profiler.Task("UserService.RenameDuplicateUsernames");
 
         var users = await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false);
         var userSets = users
@@ -37,7 +37,7 @@ public partial class UserService : IUserService
 
     public async Task<ServerUser?> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
     {
-        using var profilerScope = Profiler.Task("UserService.ResetPasswordAsync", null);
+        using var profilerScope = Profiler.Task("UserService.ResetPasswordAsync");
 
         if (string.IsNullOrEmpty(manicTimeUser.PasswordResetSecret) || string.IsNullOrEmpty(manicTimeUser.Password) ||
             string.IsNullOrEmpty(manicTimeUser.Token) || string.IsNullOrEmpty(manicTimeUser.CookieSecret))
@@ -64,7 +64,7 @@ public partial class UserService : IUserService
 
     public async Task<ServerUser?> ResetPasswordHardAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
     {
-        using var profilerScope = Profiler.Task("UserService.ResetPasswordHardAsync", null);
+        using var profilerScope = Profiler.Task("UserService.ResetPasswordHardAsync");
 
         if (string.IsNullOrEmpty(manicTimeUser.Password) || string.IsNullOrEmpty(manicTimeUser.Token) || string.IsNullOrEmpty(manicTimeUser.CookieSecret))
         {

@@ -11,13 +11,12 @@ namespace Oblatix.ManicTime.Server.Users
 	{
 		public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
 		{
-			using (Profiler.Task("UserService.GetOrCreateUsersAsync", null))
+			using (Profiler.Task("UserService.GetOrCreateUsersAsync"))
 			{
 				var result = new List<ServerUser>();
 				foreach (var user in userSources)
 				{
-					var task = GetOrCreateUserAsync(user, cancellationToken).ConfigureAwait(false);
-					var r = await task;
+					var r = await GetOrCreateUserAsync(user, cancellationToken).ConfigureAwait(false);
 					result.Add(r.ServerUser);
 				}
 				return result.ToArray();
@@ -34,14 +33,13 @@ namespace Oblatix.ManicTime.Server.Users
 
 		public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
 		{
-			using (Profiler.Task("UserService.LockUserAsync", null))
+			using (Profiler.Task("UserService.LockUserAsync"))
 			{
 				var u = (ManicTimeUser)user;
 				if (string.IsNullOrEmpty(u.LockSecret))
 					throw new System.ArgumentException("LockUser arguments are missing.");
 
-				var task = _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(u.UserType, u.UserKey), cancellationToken).ConfigureAwait(false);
-				var users = await task;
+				var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(u.UserType, u.UserKey), cancellationToken).ConfigureAwait(false);
 				var serverUser = users.SingleOrDefault();
 				if (serverUser == null)
 					return null;
@@ -51,7 +49,7 @@ namespace Oblatix.ManicTime.Server.Users
 
 		public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
 		{
-			using (Profiler.Task("UserService.RemoveAllDeletedUserReferences", null))
+			using (Profiler.Task("UserService.RemoveAllDeletedUserReferences"))
 			{
 				var all = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, cancellationToken).ConfigureAwait(false);
 				var deletedUsers = all.Where(a => a.Deleted);

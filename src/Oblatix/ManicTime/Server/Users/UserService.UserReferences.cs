@@ -94,7 +94,7 @@ public partial class UserService : IUserService
 
             // Email report cleanup uses the same updater, so it is saved by the single commit
             // below.
-            Oblatix.ManicTime.Server.Settings.EmailReportGlobalAppSettingsExtensions.CollectUserEmailReportGarbage(globalAppSettingsUpdater, user.UserId, _logger, _timeProvider);
+            EmailReportGlobalAppSettingsExtensions.CollectUserEmailReportGarbage(globalAppSettingsUpdater, user.UserId, _logger, _timeProvider);
             await globalAppSettingsUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
         }
 
