@@ -33,10 +33,10 @@ internal class DocumentVersionStamp
     {
         // The database is queried only until a result has been cached once; after that the cached
         // value, including null, is returned.
-        var documentality = _isLicenseMetadataVersionSet ? null : await _licenseDatabase.GetMetadataAsync(LicenseDatabase.LicenseCollectionName, DocumentQuery.All, CancellationToken.None).ToArrayAsync().ConfigureAwait(false);
-        if (documentality != null)
+        var metadata = _isLicenseMetadataVersionSet ? null : await _licenseDatabase.GetMetadataAsync(LicenseDatabase.LicenseCollectionName, DocumentQuery.All, CancellationToken.None).ToArrayAsync().ConfigureAwait(false);
+        if (metadata != null)
         {
-            var min = documentality.MinBy(a => a.UpdatedUtcTime);
+            var min = metadata.MinBy(a => a.UpdatedUtcTime);
             // If no metadata has an update time, date stays null and the stamp is null.
             var date = min?.UpdatedUtcTime != null ? DateOnly.FromDateTime((DateTime)min.UpdatedUtcTime) : (DateOnly?)null;
             if (date.HasValue)

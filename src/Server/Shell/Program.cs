@@ -126,11 +126,11 @@ namespace Server.Shell
 			}
 		}
 
-		private void ExecuteAndLogError(Action a)
+		private void ExecuteAndLogError(Action action)
 		{
 			try
 			{
-				a();
+				action();
 			}
 			catch (Exception ex)
 			{

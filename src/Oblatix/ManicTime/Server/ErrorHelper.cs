@@ -21,7 +21,7 @@ namespace Oblatix.ManicTime.Server
 
 		public async Task<string?> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
 		{
-			var timelineInfo = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+			var timelineInfo = await GetTimelineInfoAsync(timelineKey, cancellationToken).ConfigureAwait(false);
 			if (timelineInfo == null)
 			{
 				return $"Error on timeline {timelineKey}. {ex}";
@@ -30,7 +30,7 @@ namespace Oblatix.ManicTime.Server
 			return $"Error on timeline {timelineInfo.Item1}, {timelineInfo.Item2}, {timelineInfo.Item3}, {timelineInfo.Item4}. {ex}";
 		}
 
-		private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+		private async Task<Tuple<string, string, string, string>?> GetTimelineInfoAsync(string timelineKey, CancellationToken cancellationToken)
 		{
 			try
 			{

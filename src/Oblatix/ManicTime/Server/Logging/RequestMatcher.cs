@@ -92,7 +92,7 @@ public class RequestMatcher
 
         // The request path is trimmed of trailing slashes to match how Parse stores Path, so
         // "/api/x/" and "/api/x" compare equal.
-        if (_paths != null && Array.Find(_paths, _ => _.Matches(((string)context.Request.Path).TrimEnd('/'))) == null)
+        if (_paths != null && Array.Find(_paths, path => path.Matches(((string)context.Request.Path).TrimEnd('/'))) == null)
         {
             return false;
         }

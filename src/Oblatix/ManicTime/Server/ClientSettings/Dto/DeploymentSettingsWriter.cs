@@ -8,7 +8,7 @@ public static class DeploymentSettingsWriter
     /// Keeps the stored password of the deployment's user encrypted, or decrypts it where it is to
     /// be used to sign in.
     /// </summary>
-    public static void EnsureAliveDelegation(DeploymentFileDto? content, bool keepPasswordEncrypted)
+    public static void PrepareServerPassword(DeploymentFileDto? content, bool keepPasswordEncrypted)
     {
         if (!keepPasswordEncrypted && content?.Server?.Password is { } password)
         {

@@ -10,11 +10,11 @@ public class ScreenshotDocumentsResource
     /// <summary>
     /// Fills all four properties. The environment id may be null.
     /// </summary>
-    public static ScreenshotDocumentsResource Create(string OpenIdConnectUserId, string? environmentId, DateTimeOffset screenshotTime, long sequence)
+    public static ScreenshotDocumentsResource Create(string openIdConnectUserId, string? environmentId, DateTimeOffset screenshotTime, long sequence)
     {
         return new()
         {
-            OpenIdConnectUserId = OpenIdConnectUserId,
+            OpenIdConnectUserId = openIdConnectUserId,
             EnvironmentId = environmentId,
             ScreenshotTime = screenshotTime,
             Sequence = sequence

@@ -52,7 +52,7 @@ public class CloudWebCatApiKeyProvider : IWebCatApiKeyProvider, IDisposable
         _appSettingsSubscription.Dispose();
     }
 
-    private void OnAppSettingsChanged(IGlobalAppSettingsSnapshot a)
+    private void OnAppSettingsChanged(IGlobalAppSettingsSnapshot snapshot)
     {
         lock (_syncRoot)
         {

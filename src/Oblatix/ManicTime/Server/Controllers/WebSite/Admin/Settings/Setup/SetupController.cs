@@ -45,7 +45,7 @@ public class SetupController : Controller
 
             var settings = _globalAppSettings.GetSnapshot().GetDeploymentContent();
 
-            DeploymentSettingsWriter.EnsureAliveDelegation(settings, true);
+            DeploymentSettingsWriter.PrepareServerPassword(settings, true);
 
             return settings;
         }
@@ -89,7 +89,7 @@ public class SetupController : Controller
                 {
                     var settings = _globalAppSettings.GetSnapshot().GetDeploymentContent();
 
-                    DeploymentSettingsWriter.EnsureAliveDelegation(settings, false);
+                    DeploymentSettingsWriter.PrepareServerPassword(settings, false);
 
                     clientPassword = settings?.Server?.Password;
                 }
@@ -113,19 +113,17 @@ public class SetupController : Controller
         Response.ContentType = MediaTypes.ApplicationJson;
         Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 
-        var deploymentContent = _globalAppSettings.GetSnapshot().GetDeploymentContent();
+        var dto = _globalAppSettings.GetSnapshot().GetDeploymentContent();
 
-        if (deploymentContent == null)
-            deploymentContent = new DeploymentFileDto();
-
-        var dto = deploymentContent;
+        if (dto == null)
+            dto = new DeploymentFileDto();
 
         var serverDto = dto.Server;
 
         if (serverDto == null)
             serverDto = dto.Server = new ClientSettingsServerDto();
 
-        if (serverDto!.Url == null)
+        if (serverDto.Url == null)
             serverDto.Url = $"{Request.Scheme}://{Request.Host}";
 
         dto._override = "forbid";
