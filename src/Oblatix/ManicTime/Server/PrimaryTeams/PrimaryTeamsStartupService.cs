@@ -26,7 +26,7 @@ public class PrimaryTeamsStartupService : IStartupService
 
         _primaryTeamSavedObserver.Start();
 
-        return Task.FromResult<StartupServiceStartResult>(StartupServiceStartResult.Ok);
+        return Task.FromResult(StartupServiceStartResult.Ok);
     }
 
     public async Task StopAsync(CancellationToken cancellationToken)

@@ -64,10 +64,10 @@ public class UiRequestAuthenticationMiddleware
         var requestTypeCache = context.RequestServices.GetRequiredService<RequestTypeCache>();
         var requestType = requestTypeCache.GetType(requestName);
         var requestAttribute = requestType?.GetCustomAttribute<UiRequestAttribute>(false);
-        // An unknown request name or a missing attribute counts as access 0, which needs no
+        // An unknown request name or a missing attribute counts as anonymous access, which needs no
         // authentication.
-        var access = requestAttribute?.Access ?? 0;
-        if(access != 0)
+        var access = requestAttribute?.Access ?? UiRequestAccess.Anonymous;
+        if(access != UiRequestAccess.Anonymous)
         {
             var authorizationPolicyProvider = context.RequestServices.GetRequiredService<IAuthorizationPolicyProvider>();
             // The default policy's schemes decide which authentication handlers run, and the

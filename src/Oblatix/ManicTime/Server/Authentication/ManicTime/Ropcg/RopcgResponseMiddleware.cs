@@ -61,11 +61,7 @@ public class RopcgResponseMiddleware(RequestDelegate next)
                 // The first supported media type that appears in the header is taken, for example
                 // "application/json" when both it and "text/json" are named.
                 var mediaType = outputFormatter.SupportedMediaTypes.FirstOrDefault(
-                    a =>
-                    {
-                        var smt = a;
-                        return mediaTypes.Any(c => c.Equals(smt, StringComparison.OrdinalIgnoreCase));
-                    });
+                    a => mediaTypes.Any(c => c.Equals(a, StringComparison.OrdinalIgnoreCase)));
 
                 if (mediaType != null)
                     writeContext.ContentType = new StringSegment(mediaType);
