@@ -29,7 +29,7 @@ public static class LegacyEntityTextDataHelper
             textData = textData.Substring(1);
         }
 
-        var root = string.IsNullOrEmpty(textData) ? null : XDocument.Parse(textData!).Root;
+        var root = string.IsNullOrEmpty(textData) ? null : XDocument.Parse(textData).Root;
         if (root == null)
         {
             yield break;
@@ -101,7 +101,7 @@ public static class LegacyEntityTextDataHelper
 
         if (activityNotes != null)
         {
-            values = values.Append(new("Notes", activityNotes!));
+            values = values.Append(new("Notes", activityNotes));
         }
 
         var elements = values.Select(pair => new XElement(pair.Key.ToPascalCase(), pair.Value)).ToArray();

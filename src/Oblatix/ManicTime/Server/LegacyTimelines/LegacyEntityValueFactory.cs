@@ -41,7 +41,7 @@ public static class LegacyEntityValueFactory
             .Append(new("skipColor", group.SkipColor))
             .Append(new("icon16", group.Icon16))
             .Append(new("icon32", group.Icon32))
-            .Append(new("folderId", group.FolderId != null ? folders[group.FolderId].EntityId : (int?)null))
+            .Append(new("folderId", group.FolderId != null ? folders[group.FolderId].EntityId : null))
             .Append(new("key", group.DisplayKey));
 
         return EntityValues.CreateNonNullValues(values.ToArray());
