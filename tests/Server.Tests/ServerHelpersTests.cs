@@ -28,7 +28,7 @@ using Oblatix.ManicTime.Shared.Ui;
 
 namespace Server.Tests;
 
-public class RemainingPartsTests
+public class ServerHelpersTests
 {
     private sealed class CollectingChannel : ITelemetryChannel
     {
